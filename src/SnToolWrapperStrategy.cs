@@ -29,13 +29,15 @@ namespace C1.Silverlight.XapOptimizer.Signing
 
         public byte[] GetPublicKey(string snkInputPath)
         {
-            // The stream is closed only on the success path; an exception from StrongNameKeyPair
-            // leaves it open.
-            FileStream fs = File.Open(snkInputPath, FileMode.Open, FileAccess.Read);
-            StrongNameKeyPair pair = new StrongNameKeyPair(fs);
-            var publicKey = pair.PublicKey;
-            fs.Close();
-            return publicKey;
+            // The stream is closed whichever way it ends, also when StrongNameKeyPair throws on a
+            // file that is not a key pair.
+            using (FileStream fs = File.Open(snkInputPath, FileMode.Open, FileAccess.Read))
+            {
+                StrongNameKeyPair pair = new StrongNameKeyPair(fs);
+                var publicKey = pair.PublicKey;
+                fs.Close();
+                return publicKey;
+            }
         }
 
         public bool VerifyAssembly(string assemblyPath)
@@ -59,23 +61,25 @@ namespace C1.Silverlight.XapOptimizer.Signing
         {
             try
             {
-                Process process = new Process();
-                process.StartInfo.FileName = snToolPath;
-                process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.RedirectStandardError = true;
-                process.StartInfo.RedirectStandardOutput = true;
-                process.StartInfo.Arguments = arguments;
-
-                process.Start();
-                // Output is read only after the process exits, so output large enough to fill the
-                // redirected pipe buffers can block the tool before it finishes.
-                process.WaitForExit();
-                if (process.ExitCode != 0)
+                using (Process process = new Process())
                 {
-                    throw new SigningManager.SnkToolErrorException(string.Format("{0} {1}", snToolPath, arguments), process.ExitCode, process.StandardOutput.ReadToEnd());
+                    process.StartInfo.FileName = snToolPath;
+                    process.StartInfo.CreateNoWindow = true;
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.RedirectStandardError = true;
+                    process.StartInfo.RedirectStandardOutput = true;
+                    process.StartInfo.Arguments = arguments;
+
+                    process.Start();
+                    // Output is read only after the process exits, so output large enough to fill the
+                    // redirected pipe buffers can block the tool before it finishes.
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        throw new SigningManager.SnkToolErrorException(string.Format("{0} {1}", snToolPath, arguments), process.ExitCode, process.StandardOutput.ReadToEnd());
+                    }
+                    return process.StandardOutput.ReadToEnd();
                 }
-                return process.StandardOutput.ReadToEnd();
             }
             catch (SigningManager.SnkToolErrorException)
             {
