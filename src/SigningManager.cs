@@ -13,7 +13,7 @@ namespace C1.Silverlight.XapOptimizer.Signing
         /// Probed in this order by FindSnExe, so the first entry that passes validation wins and
         /// x64 builds are preferred over x86 ones.
         /// </summary>
-        private static readonly List<string> _spaths = new List<string>() {
+        private static readonly List<string> _snPaths = new List<string>() {
             @"Microsoft SDKs\Windows\v8.0A\bin\NETFX 4.0 Tools\x64\sn.exe",
             @"Microsoft SDKs\Windows\v8.0A\bin\NETFX 4.0 Tools\sn.exe",
             @"Microsoft SDKs\Windows\v7.0A\Bin\x64\sn.exe",
@@ -80,7 +80,7 @@ namespace C1.Silverlight.XapOptimizer.Signing
             // Entries are relative to Program Files (x86); on a 32-bit system this folder may
             // resolve to an empty string.
             string pfdir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-            foreach (var p in _spaths)
+            foreach (var p in _snPaths)
             {
                 string path = Path.Combine(pfdir, p);
                 if (ValidateSnExe(path))

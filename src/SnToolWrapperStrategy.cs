@@ -42,10 +42,10 @@ namespace C1.Silverlight.XapOptimizer.Signing
 
         public bool VerifyAssembly(string assemblyPath)
         {
-            string str = RunSnTool(string.Format("-v \"{0}\"", assemblyPath));
+            string output = RunSnTool(string.Format("-v \"{0}\"", assemblyPath));
             // Verification is decided from the tool's text: line breaks are stripped and the
             // output must end with "is valid", case-insensitively.
-            return str.ToLower().Replace("\r\n", "").EndsWith("is valid");
+            return output.ToLower().Replace("\r\n", "").EndsWith("is valid");
         }
 
         public void ResignAssembly(string assemblyPath, string snkInputPath)
